@@ -66,11 +66,12 @@ public class UpdateRunnerTests : IDisposable
         return status["phase"] + " " + status["message"] + " " + status["id"] + " " + status["version"];
     }
 
-    // Runs the helper on the plan with key set to value, and checks that it fails with message.
-    void AssertFailed(string message, string key = "quiet", object value = null)
+    // Runs the helper on the plan, with key set to value if one is given, and checks that it fails with message.
+    void AssertFailed(string message, string key = null, object value = null)
     {
         var kept = plan;
-        plan = new Dictionary<string, object>(plan) { [key] = value ?? plan[key] };
+        plan = new Dictionary<string, object>(plan);
+        if (key != null) plan[key] = value;
         Assert.Equal(1, Run());
         Assert.StartsWith("failed " + message + " ", Status());
         plan = kept;
