@@ -20,12 +20,12 @@ class UpdateRunner
     /// <summary>
     /// Set by Run. Main tests it for null to decide whether a failure can be recorded at all.
     /// </summary>
-    static System.Collections.Generic.Dictionary<string, object> p;
+    static System.Collections.Generic.Dictionary<string, object> plan;
     /// <summary>
     /// Main only prompts and relaunches the client once it is known to have closed.
     /// </summary>
     static bool parentExited;
-    static string S(string k) { return Convert.ToString(p[k]); }
+    static string Field(string key) { return Convert.ToString(plan[key]); }
     /// <summary>
     /// Wraps a value as one Windows command-line argument. Backslashes are doubled only before a
     /// quote or the closing quote, so C:\a\ becomes "C:\a\\".
@@ -51,24 +51,24 @@ class UpdateRunner
     static void State(string phase, string message)
     {
         var status = new System.Collections.Generic.Dictionary<string, object>();
-        status.Add("id", S("id"));
+        status.Add("id", Field("id"));
         status.Add("phase", phase);
         status.Add("message", message);
-        status.Add("version", S("version"));
+        status.Add("version", Field("version"));
         status.Add("helperPid", Process.GetCurrentProcess().Id);
         status.Add("at", DateTime.UtcNow.ToString("o"));
-        File.WriteAllText(S("statusFile"), new JavaScriptSerializer().Serialize(status), Utf8);
-        string log = Path.ChangeExtension(S("statusFile"), "log");
+        File.WriteAllText(Field("statusFile"), new JavaScriptSerializer().Serialize(status), Utf8);
+        string log = Path.ChangeExtension(Field("statusFile"), "log");
         File.AppendAllText(log, DateTime.UtcNow.ToString("o") + " " + phase + " " + message + Environment.NewLine, Utf8);
     }
     static void Verify()
     {
         using (SHA256 h = SHA256.Create())
-        using (var f = File.OpenRead(S("installer")))
+        using (var f = File.OpenRead(Field("installer")))
         {
             // The digest is compared as lowercase hex without dashes, so the plan's sha256 must be
             // written that way to match.
-            if (f.Length != Convert.ToInt64(p["bytes"]) || BitConverter.ToString(h.ComputeHash(f)).Replace("-", "").ToLowerInvariant() != S("sha256"))
+            if (f.Length != Convert.ToInt64(plan["bytes"]) || BitConverter.ToString(h.ComputeHash(f)).Replace("-", "").ToLowerInvariant() != Field("sha256"))
                 throw new Exception("更新包校验失败，未执行更新。");
         }
     }
@@ -82,10 +82,10 @@ class UpdateRunner
         }
         catch (Exception ex)
         {
-            if (p != null)
+            if (plan != null)
             {
                 try { State("failed", ex.Message); } catch { }
-                bool quiet = p.ContainsKey("quiet") && Convert.ToBoolean(p["quiet"]);
+                bool quiet = plan.ContainsKey("quiet") && Convert.ToBoolean(plan["quiet"]);
                 // A quiet plan fails silently. Otherwise the user is told and the closed client is
                 // started again.
                 if (parentExited && !quiet)
@@ -93,8 +93,8 @@ class UpdateRunner
                     System.Windows.Forms.MessageBox.Show("更新未完成，请重新打开软件。详情已保存在更新日志中。\n" + ex.Message, "小北星空更新");
                     try
                     {
-                        var info = new ProcessStartInfo(Path.Combine(S("target"), "XiaobeiLocal.exe"));
-                        info.WorkingDirectory = S("target"); info.UseShellExecute = true;
+                        var info = new ProcessStartInfo(Path.Combine(Field("target"), "XiaobeiLocal.exe"));
+                        info.WorkingDirectory = Field("target"); info.UseShellExecute = true;
                         Process.Start(info);
                     }
                     catch { }
@@ -105,28 +105,28 @@ class UpdateRunner
     }
     static int Run(string file)
     {
-        p = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(file, Encoding.UTF8));
+        plan = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(file, Encoding.UTF8));
         // Requires schema 1, a GUID id, and an absolute target containing the client marker file.
-        Guid ignored; if (Convert.ToInt32(p["schema"]) != 1 || !Guid.TryParse(S("id"), out ignored) || !Path.IsPathRooted(S("target")) || !File.Exists(Path.Combine(S("target"), ".xiaobei-local-client"))) throw new Exception("更新计划或目标目录无效。");
+        Guid ignored; if (Convert.ToInt32(plan["schema"]) != 1 || !Guid.TryParse(Field("id"), out ignored) || !Path.IsPathRooted(Field("target")) || !File.Exists(Path.Combine(Field("target"), ".xiaobei-local-client"))) throw new Exception("更新计划或目标目录无效。");
         string root = Path.GetDirectoryName(Path.GetFullPath(file));
-        foreach (string key in new[]{"statusFile","cancelFile"}) if (!Path.GetFullPath(S(key)).StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception("更新记录路径无效。");
+        foreach (string key in new[]{"statusFile","cancelFile"}) if (!Path.GetFullPath(Field(key)).StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception("更新记录路径无效。");
         Verify();
         Process parent = null;
         // A pid with no running process raises ArgumentException and is treated as already exited.
-        try { parent = Process.GetProcessById(Convert.ToInt32(p["pid"])); } catch (ArgumentException) { }
+        try { parent = Process.GetProcessById(Convert.ToInt32(plan["pid"])); } catch (ArgumentException) { }
         State("ready", "更新助手已就绪");
         if (parent != null) using (parent) if (!parent.WaitForExit(90000)) throw new Exception("客户端未能退出，已取消更新。");
         parentExited = true;
         // The cancel marker is honoured only after the client has gone.
-        if (File.Exists(S("cancelFile"))) throw new Exception("更新已取消。");
+        if (File.Exists(Field("cancelFile"))) throw new Exception("更新已取消。");
         // The installer is hashed again because it could have changed during the wait.
         Verify(); State("applying", "正在应用已校验的更新包");
-        var start = new ProcessStartInfo(S("installer"), "--update-install " + Quote(S("target")));
-        start.WorkingDirectory = S("target"); start.UseShellExecute = false; start.CreateNoWindow = true; start.WindowStyle = ProcessWindowStyle.Hidden;
+        var start = new ProcessStartInfo(Field("installer"), "--update-install " + Quote(Field("target")));
+        start.WorkingDirectory = Field("target"); start.UseShellExecute = false; start.CreateNoWindow = true; start.WindowStyle = ProcessWindowStyle.Hidden;
         using (var proc = Process.Start(start)) { proc.WaitForExit(); if (proc.ExitCode != 0) throw new Exception("更新程序未完成，退出码 " + proc.ExitCode + "。"); }
-        var package = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(Path.Combine(S("target"), "resources", "app", "package.json"), Encoding.UTF8));
+        var package = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(Path.Combine(Field("target"), "resources", "app", "package.json"), Encoding.UTF8));
         // The version must match the plan's string exactly.
-        if (Convert.ToString(package["version"]) != S("version")) throw new Exception("更新后版本未匹配，请查看更新日志。");
+        if (Convert.ToString(package["version"]) != Field("version")) throw new Exception("更新后版本未匹配，请查看更新日志。");
         State("complete", "更新成功，客户端已重新打开");
         return 0;
     }
