@@ -7,6 +7,7 @@
  * returns 1.
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
@@ -20,7 +21,7 @@ class UpdateRunner
     /// <summary>
     /// Set by Run. Main tests it for null to decide whether a failure can be recorded at all.
     /// </summary>
-    static System.Collections.Generic.Dictionary<string, object> plan;
+    static Dictionary<string, object> plan;
     /// <summary>
     /// Main only prompts and relaunches the client once it is known to have closed.
     /// </summary>
@@ -50,7 +51,7 @@ class UpdateRunner
     /// </summary>
     static void State(string phase, string message)
     {
-        var status = new System.Collections.Generic.Dictionary<string, object>();
+        var status = new Dictionary<string, object>();
         status.Add("id", Field("id"));
         status.Add("phase", phase);
         status.Add("message", message);
@@ -90,7 +91,7 @@ class UpdateRunner
                 // started again.
                 if (parentExited && !quiet)
                 {
-                    System.Windows.Forms.MessageBox.Show("更新未完成，请重新打开软件。详情已保存在更新日志中。\n" + ex.Message, "小北星空更新");
+                    MessageBox.Show("更新未完成，请重新打开软件。详情已保存在更新日志中。\n" + ex.Message, "小北星空更新");
                     try
                     {
                         var info = new ProcessStartInfo(Path.Combine(Field("target"), "XiaobeiLocal.exe"));
@@ -105,7 +106,7 @@ class UpdateRunner
     }
     static int Run(string file)
     {
-        plan = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(file, Encoding.UTF8));
+        plan = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(file, Encoding.UTF8));
         // Requires schema 1, a GUID id, and an absolute target containing the client marker file.
         Guid ignored; if (Convert.ToInt32(plan["schema"]) != 1 || !Guid.TryParse(Field("id"), out ignored) || !Path.IsPathRooted(Field("target")) || !File.Exists(Path.Combine(Field("target"), ".xiaobei-local-client"))) throw new Exception("更新计划或目标目录无效。");
         string root = Path.GetDirectoryName(Path.GetFullPath(file));
@@ -124,7 +125,7 @@ class UpdateRunner
         var start = new ProcessStartInfo(Field("installer"), "--update-install " + Quote(Field("target")));
         start.WorkingDirectory = Field("target"); start.UseShellExecute = false; start.CreateNoWindow = true; start.WindowStyle = ProcessWindowStyle.Hidden;
         using (var proc = Process.Start(start)) { proc.WaitForExit(); if (proc.ExitCode != 0) throw new Exception("更新程序未完成，退出码 " + proc.ExitCode + "。"); }
-        var package = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(File.ReadAllText(Path.Combine(Field("target"), "resources", "app", "package.json"), Encoding.UTF8));
+        var package = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Field("target"), "resources", "app", "package.json"), Encoding.UTF8));
         // The version must match the plan's string exactly.
         if (Convert.ToString(package["version"]) != Field("version")) throw new Exception("更新后版本未匹配，请查看更新日志。");
         State("complete", "更新成功，客户端已重新打开");
